@@ -193,8 +193,8 @@ namespace PakingVideo_ParkingCharge
                             //第一条为进场
                             if (parkinglotUsercrdtm[i].InOrOut == 1)
                             {
-                                // Entry records are skipped, so each visit is measured from an
-                                // exit record of this garage to the record that follows it.
+                                // Exit records are skipped, so each visit is measured from an
+                                // entry record of this garage to the record that follows it.
                                 continue;
                             }
                             DateTime stopLeave = leave;

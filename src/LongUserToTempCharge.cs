@@ -1,4 +1,3 @@
-using ACS_Parking.BLL;
 using ACS_Parking.Commons;
 using ACS_Parking.Model;
 using System;

@@ -1,7 +1,7 @@
 using System;
-using RALNONO_Parking.Commons;
-using RALNONO_Parking.Commons.CommonBusiness;
-using RALNONO_Parking.Model;
+using ACS_Parking.Commons;
+using ACS_Parking.Commons.CommonBusiness;
+using ACS_Parking.Model;
 using Util;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -16,29 +16,29 @@ namespace PakingVideo_ParkingCharge
     public class ParkingChargeClass : HolidaysMoney
     {
         #region 全局变量
-        private RALNONO_Parking.BLL.tc_chargerecordinfo bll_chargerecordinfo = new RALNONO_Parking.BLL.tc_chargerecordinfo();
+        private ACS_Parking.BLL.tc_chargerecordinfo bll_chargerecordinfo = new ACS_Parking.BLL.tc_chargerecordinfo();
 
-        private RALNONO_Parking.BLL.tc_chargerule bll_chargerule = new RALNONO_Parking.BLL.tc_chargerule();
+        private ACS_Parking.BLL.tc_chargerule bll_chargerule = new ACS_Parking.BLL.tc_chargerule();
 
-        RALNONO_Parking.BLL.tc_onedayuserinfo bll_onedayuserinfo = new RALNONO_Parking.BLL.tc_onedayuserinfo();
+        ACS_Parking.BLL.tc_onedayuserinfo bll_onedayuserinfo = new ACS_Parking.BLL.tc_onedayuserinfo();
 
-        private RALNONO_Parking.BLL.tc_usercrdtm_in blltc_usercrdtm_in = new RALNONO_Parking.BLL.tc_usercrdtm_in();
-        private RALNONO_Parking.BLL.tc_usercrdtm blltc_usercrdtm = new RALNONO_Parking.BLL.tc_usercrdtm();
-        private RALNONO_Parking.BLL.tc_Charge_JM blltc_Charge_JM = new RALNONO_Parking.BLL.tc_Charge_JM();
-        private RALNONO_Parking.BLL.tc_Charge_JMRecord blltc_Charge_JMRecord = new RALNONO_Parking.BLL.tc_Charge_JMRecord();
-        RALNONO_Parking.BLL.tc_userinfo bll_user = new RALNONO_Parking.BLL.tc_userinfo();
-        RALNONO_Parking.BLL.view_deptuser bllview_deptuser = new RALNONO_Parking.BLL.view_deptuser();
-        RALNONO_Parking.BLL.pb_department bllpb_department = new RALNONO_Parking.BLL.pb_department();
-        RALNONO_Parking.BLL.tc_systemalarm bll_systemalarm = new RALNONO_Parking.BLL.tc_systemalarm();
-        RALNONO_Parking.BLL.tc_chargerecordinfo_ex blltc_chargerecordinfo_ex = new RALNONO_Parking.BLL.tc_chargerecordinfo_ex();
-        RALNONO_Parking.BLL.tc_notcashpayinfo blltc_notcashpayinfo = new RALNONO_Parking.BLL.tc_notcashpayinfo();
+        private ACS_Parking.BLL.tc_usercrdtm_in blltc_usercrdtm_in = new ACS_Parking.BLL.tc_usercrdtm_in();
+        private ACS_Parking.BLL.tc_usercrdtm blltc_usercrdtm = new ACS_Parking.BLL.tc_usercrdtm();
+        private ACS_Parking.BLL.tc_Charge_JM blltc_Charge_JM = new ACS_Parking.BLL.tc_Charge_JM();
+        private ACS_Parking.BLL.tc_Charge_JMRecord blltc_Charge_JMRecord = new ACS_Parking.BLL.tc_Charge_JMRecord();
+        ACS_Parking.BLL.tc_userinfo bll_user = new ACS_Parking.BLL.tc_userinfo();
+        ACS_Parking.BLL.view_deptuser bllview_deptuser = new ACS_Parking.BLL.view_deptuser();
+        ACS_Parking.BLL.pb_department bllpb_department = new ACS_Parking.BLL.pb_department();
+        ACS_Parking.BLL.tc_systemalarm bll_systemalarm = new ACS_Parking.BLL.tc_systemalarm();
+        ACS_Parking.BLL.tc_chargerecordinfo_ex blltc_chargerecordinfo_ex = new ACS_Parking.BLL.tc_chargerecordinfo_ex();
+        ACS_Parking.BLL.tc_notcashpayinfo blltc_notcashpayinfo = new ACS_Parking.BLL.tc_notcashpayinfo();
         /// <summary>
         /// 按天计算的业务类
         /// </summary>
-        private RALNONO_Parking.BLL.tc_onedaychargeinfo bll_onedaycharge = new RALNONO_Parking.BLL.tc_onedaychargeinfo();
+        private ACS_Parking.BLL.tc_onedaychargeinfo bll_onedaycharge = new ACS_Parking.BLL.tc_onedaychargeinfo();
 
-        private RALNONO_Parking.BLL.tc_onedaychargeruleset bll_odcr = new RALNONO_Parking.BLL.tc_onedaychargeruleset();
-        private RALNONO_Parking.BLL.tc_etcpay blltc_etcpay = new RALNONO_Parking.BLL.tc_etcpay();
+        private ACS_Parking.BLL.tc_onedaychargeruleset bll_odcr = new ACS_Parking.BLL.tc_onedaychargeruleset();
+        private ACS_Parking.BLL.tc_etcpay blltc_etcpay = new ACS_Parking.BLL.tc_etcpay();
         #endregion
 
         private static string EscapeSqlValue(string value)
@@ -276,7 +276,7 @@ namespace PakingVideo_ParkingCharge
                 // row and the ETC link are skipped for it.
                 if (chargeClassModelEx.ChargeSource == "200")
                 {
-                    chargeClassModelEx.BusinessId = new RALNONO_Parking.BLL.tc_chargerecordinfo_bill().Add(model);
+                    chargeClassModelEx.BusinessId = new ACS_Parking.BLL.tc_chargerecordinfo_bill().Add(model);
                     bRet = chargeClassModelEx.BusinessId > 0;
                 }
                 else
@@ -329,16 +329,16 @@ namespace PakingVideo_ParkingCharge
             {
                 //插入收费记录
                 tc_chargerecordinfobyparkinglot model_chargerecordinfobyparkinglot = new tc_chargerecordinfobyparkinglot();
-                RALNONO_Parking.Model.tc_chargequerycost model_Earliest = null;
-                RALNONO_Parking.BLL.tc_chargerecordinfobyparkinglot bll_chargeReocrdByPL = new RALNONO_Parking.BLL.tc_chargerecordinfobyparkinglot();
+                ACS_Parking.Model.tc_chargequerycost model_Earliest = null;
+                ACS_Parking.BLL.tc_chargerecordinfobyparkinglot bll_chargeReocrdByPL = new ACS_Parking.BLL.tc_chargerecordinfobyparkinglot();
                 //判定是否扫描电子屏二维码，方便查询统计计算
-                RALNONO_Parking.BLL.tc_chargequerycost bll_chargequerycost = new RALNONO_Parking.BLL.tc_chargequerycost();
+                ACS_Parking.BLL.tc_chargequerycost bll_chargequerycost = new ACS_Parking.BLL.tc_chargequerycost();
                 //获取停车场配置信息
-                RALNONO_Parking.BLL.tc_parkinglotinfo tc_ParkDAL = new RALNONO_Parking.BLL.tc_parkinglotinfo();
+                ACS_Parking.BLL.tc_parkinglotinfo tc_ParkDAL = new ACS_Parking.BLL.tc_parkinglotinfo();
                 var tc_ParkModel = tc_ParkDAL.GetModel(model_Business.ParkingLotID);
                 //获取场内停车场子场
                 string strWhere_parkinginfo = " ParentId = " + model_Business.ParkingLotID;
-                List<RALNONO_Parking.Model.tc_parkinglotinfo> list_parkinginfo = tc_ParkDAL.GetModelList(strWhere_parkinginfo);
+                List<ACS_Parking.Model.tc_parkinglotinfo> list_parkinginfo = tc_ParkDAL.GetModelList(strWhere_parkinginfo);
                 model_chargerecordinfobyparkinglot.CarCode = model_Business.CarCode;
                 model_chargerecordinfobyparkinglot.ChannelID = model_Business.ChannelID;
                 model_chargerecordinfobyparkinglot.ChargeDate = model_Business.ChargeDate;
@@ -392,7 +392,7 @@ namespace PakingVideo_ParkingCharge
                                     model_chargerecordinfobyparkinglot.ChargeMoney = item.AmountMoney;
                                     model_chargerecordinfobyparkinglot.ReductionAmount = item.AmountMoney;
                                     model_chargerecordinfobyparkinglot.RealChargeAmount = 0;
-                                    model_chargerecordinfobyparkinglot.StopTime = PublicClass.Get_StopTime(DateTime.Parse(model_chargerecordinfobyparkinglot.OutTime.ToString()), DateTime.Parse(model_chargerecordinfobyparkinglot.InTime.ToString()));
+                                    model_chargerecordinfobyparkinglot.StopTime = TimeClass.Get_StopTime(DateTime.Parse(model_chargerecordinfobyparkinglot.OutTime.ToString()), DateTime.Parse(model_chargerecordinfobyparkinglot.InTime.ToString()));
                                     // The same model object is reused. Each Add call stores the
                                     // values set on it at that moment.
                                     bll_chargeReocrdByPL.Add(model_chargerecordinfobyparkinglot);
@@ -427,7 +427,7 @@ namespace PakingVideo_ParkingCharge
                                     if (model_chargerecordinfobyparkinglot.RealChargeAmount < 0 && model_chargerecordinfobyparkinglot.RealChargeAmount != null)
                                         model_chargerecordinfobyparkinglot.RealChargeAmount = 0;
 
-                                    model_chargerecordinfobyparkinglot.StopTime = PublicClass.Get_StopTime(DateTime.Parse(model_chargerecordinfobyparkinglot.OutTime.ToString()), DateTime.Parse(model_chargerecordinfobyparkinglot.InTime.ToString()));
+                                    model_chargerecordinfobyparkinglot.StopTime = TimeClass.Get_StopTime(DateTime.Parse(model_chargerecordinfobyparkinglot.OutTime.ToString()), DateTime.Parse(model_chargerecordinfobyparkinglot.InTime.ToString()));
                                     bll_chargeReocrdByPL.Add(model_chargerecordinfobyparkinglot);
                                     isSave = true;
                                 }
@@ -571,7 +571,7 @@ namespace PakingVideo_ParkingCharge
                 // Vehicles without a readable plate are never tracked for the daily cap, because
                 // every such vehicle would share one record.
                 if (CarCode == "无车牌") return;
-                RALNONO_Parking.Model.tc_onedaychargeruleset model = bll_odcr.GetModelByChargeRule(ChargeRule);
+                ACS_Parking.Model.tc_onedaychargeruleset model = bll_odcr.GetModelByChargeRule(ChargeRule);
                 if (model != null && ChargeMoney > 0)
                 {
                     //计算计费周期内使用的总天数，该计费周期内的天数和时段数
@@ -771,11 +771,11 @@ namespace PakingVideo_ParkingCharge
         public int Save_NotCashPayInfo(string CarCode, DateTime InTm, string NotCashPayCode, decimal NotCashPayAmount, int PayType, int InRecordId, int OperatorId, DateTime AddTime, string Note, bool Flag)
         {
             var ret = 0;
-            RALNONO_Parking.BLL.tc_notcashpayinfo bll = new RALNONO_Parking.BLL.tc_notcashpayinfo();
+            ACS_Parking.BLL.tc_notcashpayinfo bll = new ACS_Parking.BLL.tc_notcashpayinfo();
             // A cashless payment code is stored only once. A repeat returns 0 and saves nothing.
             if (!bll.IsExistsByNotCashPayCode(NotCashPayCode))
             {
-                RALNONO_Parking.Model.tc_notcashpayinfo model = new RALNONO_Parking.Model.tc_notcashpayinfo();
+                ACS_Parking.Model.tc_notcashpayinfo model = new ACS_Parking.Model.tc_notcashpayinfo();
                 model.CarCode = CarCode;
                 model.InTm = InTm;
                 model.NotCashPayCode = NotCashPayCode;
@@ -918,9 +918,9 @@ namespace PakingVideo_ParkingCharge
             {
                 if (mallConsumerReliefModel != null)
                 {
-                    RALNONO_Parking.BLL.pb_operator blloperator = new RALNONO_Parking.BLL.pb_operator();
-                    RALNONO_Parking.BLL.tc_discountcouponrecords blltc_discountcouponrecords = new RALNONO_Parking.BLL.tc_discountcouponrecords();
-                    RALNONO_Parking.Model.tc_discountcouponrecords tc_Discountcouponrecords = new RALNONO_Parking.Model.tc_discountcouponrecords();
+                    ACS_Parking.BLL.pb_operator blloperator = new ACS_Parking.BLL.pb_operator();
+                    ACS_Parking.BLL.tc_discountcouponrecords blltc_discountcouponrecords = new ACS_Parking.BLL.tc_discountcouponrecords();
+                    ACS_Parking.Model.tc_discountcouponrecords tc_Discountcouponrecords = new ACS_Parking.Model.tc_discountcouponrecords();
                     tc_Discountcouponrecords.username = userName;
                     tc_Discountcouponrecords.serial = serial;
                     tc_Discountcouponrecords.deptid = mallConsumerReliefModel.DeptID;

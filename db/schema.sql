@@ -1,0 +1,370 @@
+-- MariaDB schema of the car-park tables that the library reads and writes.
+-- Columns carry the model property names; ids auto-increment.
+
+CREATE TABLE tc_usercrdtm_in (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Serial VARCHAR(255) NULL,
+  CarCode VARCHAR(255) NULL,
+  CarCode2 VARCHAR(255) NULL,
+  Crdtm DATETIME NULL,
+  ParkingLotID INT NULL,
+  ChargeRuleID INT NULL,
+  ChannelID INT NULL,
+  UserName VARCHAR(255) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_userinfo (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Bgndt DATETIME NULL,
+  Enddt DATETIME NULL,
+  ChargeRuleID INT NULL,
+  UserNo VARCHAR(255) NULL,
+  UserName VARCHAR(255) NULL,
+  CarStyleid INT NULL,
+  CarLabel VARCHAR(255) NULL,
+  CarColor VARCHAR(255) NULL,
+  CarCode VARCHAR(32) NULL,
+  Serial VARCHAR(64) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE view_deptuser (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  BeginDate DATETIME NULL,
+  EndDate DATETIME NULL,
+  ChargeRuleId INT NULL,
+  DeptId INT NULL,
+  CarColor VARCHAR(255) NULL,
+  CarLabel VARCHAR(255) NULL,
+  CarStyleId INT NULL,
+  CarCode VARCHAR(32) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_chargerule (
+  ChargeRuleID INT NOT NULL PRIMARY KEY,
+  ChargeRuleName VARCHAR(255) NULL,
+  UserType INT NULL,
+  ChargeNo INT NULL,
+  AllFilesName TEXT NULL,
+  PageName VARCHAR(255) NULL,
+  ChildRuleID INT NULL,
+  AreaRules TEXT NULL,
+  IsWithhold TINYINT(1) NOT NULL DEFAULT 0 COMMENT '1: 代扣规则'
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_chargerecordinfo (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CarCode VARCHAR(255) NULL,
+  ChargeRuleID INT NULL,
+  ParkingLotID INT NULL,
+  ChannelID INT NULL,
+  InTime DATETIME NULL,
+  OutTime DATETIME NULL,
+  ChargeDate DATETIME NULL,
+  LastOutTime DATETIME NULL,
+  ChargeMoney DECIMAL(12,2) NULL,
+  ChargeAmount DECIMAL(12,2) NULL,
+  ReductionAmount DECIMAL(12,2) NULL,
+  NotChargeAmount DECIMAL(12,2) NULL,
+  RealChargeAmount DECIMAL(12,2) NULL,
+  IsCharge TINYINT(1) NULL,
+  ChargeType INT NULL,
+  ChargeUserID INT NULL,
+  BarCodeNo VARCHAR(255) NULL,
+  CarType INT NULL,
+  StopTime VARCHAR(255) NULL,
+  DeformityImage TEXT NULL,
+  AmountType INT NULL,
+  EmplyName VARCHAR(255) NULL,
+  EmplyNo VARCHAR(255) NULL,
+  CarStyleid INT NULL,
+  CarLabel VARCHAR(255) NULL,
+  CarColor VARCHAR(255) NULL,
+  ReductionType INT NULL,
+  ReductionsName VARCHAR(255) NULL,
+  ChargeSource VARCHAR(255) NULL,
+  DeviceId INT NULL,
+  PayRecordId INT NULL,
+  IsUpload TINYINT(1) NULL,
+  Serial VARCHAR(255) NULL,
+  GUID VARCHAR(255) NULL,
+  InvoiceType INT NULL,
+  InvoiceStatus INT NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_chargerecordinfo_bill LIKE tc_chargerecordinfo;
+
+CREATE TABLE tc_usercrdtm (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ParkingLotID INT NULL,
+  Crdtm DATETIME NULL,
+  InOrOut INT NULL,
+  ChargeRuleID INT NULL,
+  ChannelID INT NULL,
+  CarCode VARCHAR(255) NULL,
+  Serial VARCHAR(64) NULL,
+  GUID VARCHAR(64) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_parkinglotinfo (
+  RecordId INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ParentId INT NULL,
+  ParkingLotDesc VARCHAR(255) NULL,
+  ParkingLotName VARCHAR(255) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_chargequerycost (
+  RecordId INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CarCode VARCHAR(255) NULL,
+  Serial VARCHAR(255) NULL,
+  QueryTime DATETIME NULL,
+  InTime DATETIME NULL,
+  Content TEXT NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_chargerecordinfobyparkinglot (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CarCode VARCHAR(255) NULL,
+  ChannelID INT NULL,
+  ChargeDate DATETIME NULL,
+  ChargeSource VARCHAR(255) NULL,
+  ChargeType INT NULL,
+  ChargeUserID VARCHAR(255) NULL,
+  DeviceId INT NULL,
+  EmplyName VARCHAR(255) NULL,
+  Serial VARCHAR(255) NULL,
+  InTimeFiels DATETIME NULL,
+  InTime DATETIME NULL,
+  ChargeRuleID INT NULL,
+  OutTime DATETIME NULL,
+  ParkingLotID INT NULL,
+  ChargeMoney DECIMAL(12,2) NULL,
+  ReductionAmount DECIMAL(12,2) NULL,
+  RealChargeAmount DECIMAL(12,2) NULL,
+  StopTime VARCHAR(255) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_longusertocasualuser (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  LastUserOutTime DATETIME NULL,
+  CarCode VARCHAR(32) NULL,
+  InTime DATETIME NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE pb_holidayinfo (
+  RecordId INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ChargeRuleId INT NULL,
+  HolidayChargeRuleIds VARCHAR(255) NULL,
+  WeekChargeRuleIds VARCHAR(255) NULL,
+  StartDate DATETIME NULL,
+  EndDate DATETIME NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE pb_dictype (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemTypeName VARCHAR(255) NULL,
+  ItemValue VARCHAR(255) NULL,
+  ItemName VARCHAR(255) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_chargerecordinfo_pre (
+  RecordID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  PreMoney DECIMAL(12,2) NULL,
+  ChargeType INT NULL,
+  ChargeSource VARCHAR(255) NULL,
+  DeviceID INT NULL,
+  OperatorID INT NULL,
+  AddTime DATETIME NULL,
+  Serial VARCHAR(64) NULL,
+  CarCode VARCHAR(32) NULL,
+  InTime DATETIME NULL,
+  Status INT NOT NULL DEFAULT 0 COMMENT '0: 未使用, 1: 已使用'
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_chargerecordinfo_change (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  AddTime DATETIME NULL,
+  CarCode VARCHAR(255) NULL,
+  ChangeMoney DECIMAL(12,2) NULL,
+  GUID VARCHAR(255) NULL,
+  InTime DATETIME NULL,
+  QRCode VARCHAR(255) NULL,
+  Serial VARCHAR(255) NULL,
+  Status INT NULL,
+  BusinessId INT NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_onedaychargeruleset (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CycleDuration INT NULL,
+  ChargeCycle VARCHAR(255) NULL,
+  ChargeType VARCHAR(255) NULL,
+  CycleMaxAmount DECIMAL(12,2) NULL,
+  ChargeRuleID INT NOT NULL DEFAULT 0
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_onedaychargeinfo (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CarCode VARCHAR(255) NULL,
+  Serial VARCHAR(255) NULL,
+  ChannelId INT NULL,
+  FistInTime DATETIME NULL,
+  TotalChargeAmount DECIMAL(12,2) NULL,
+  PayTime DATETIME NULL,
+  StopDays INT NULL,
+  StopCycles INT NULL,
+  CreateTime DATETIME NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_notcashpayinfo (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CarCode VARCHAR(255) NULL,
+  InTm DATETIME NULL,
+  NotCashPayCode VARCHAR(255) NULL,
+  NotCashPayAmount DECIMAL(12,2) NULL,
+  PayType INT NULL,
+  InRecordId INT NULL,
+  OperatorId INT NULL,
+  AddTime DATETIME NULL,
+  Note VARCHAR(255) NULL,
+  Flag TINYINT(1) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_systemalarm (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ChannleID INT NULL,
+  AlarmType INT NULL,
+  AlarmDesc VARCHAR(255) NULL,
+  AlarmDate DATETIME NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_chargerecordinfo_ex (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ChargeRecordId INT NULL,
+  ChargeSourceNew VARCHAR(255) NULL,
+  ChargeTypeNew INT NULL,
+  invoice_trade_no VARCHAR(255) NULL,
+  extend_info TEXT NULL,
+  paytradeNo VARCHAR(255) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_Charge_JM (
+  JMTypeId INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  JMKind INT NULL,
+  JMTypeName VARCHAR(64) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_Charge_JMRecord (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Remark TEXT NULL,
+  UserName VARCHAR(255) NULL,
+  Serial VARCHAR(255) NULL,
+  CarCode VARCHAR(255) NULL,
+  InTime DATETIME NULL,
+  UserTypeId INT NULL,
+  DeviceSysID INT NULL,
+  DeviceId INT NULL,
+  JMTypeId INT NULL,
+  JMMoney DECIMAL(12,2) NULL,
+  JMTime DOUBLE NULL,
+  JMDiscount DECIMAL(12,2) NULL,
+  JMMoneyLY DECIMAL(12,2) NULL,
+  JMNumber VARCHAR(255) NULL,
+  OperatorId VARCHAR(255) NULL,
+  OperatorDate DATETIME NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_carcoderelief (
+  RecordID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  StartTime DATETIME NULL,
+  EndTime DATETIME NULL,
+  MerchantType INT NULL,
+  reliefMoney DECIMAL(12,2) NULL,
+  reliefHour DOUBLE NULL,
+  operatorID INT NULL,
+  operationDate DATETIME NULL,
+  carCode VARCHAR(32) NULL,
+  InTime DATETIME NULL,
+  isUse INT NOT NULL DEFAULT 0
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_carcodereliefrecords (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  carCode VARCHAR(255) NULL,
+  operatorID INT NULL,
+  channelID INT NULL,
+  chargeUserID INT NULL,
+  operationDate DATETIME NULL,
+  InTime DATETIME NULL,
+  MerchantType INT NULL,
+  relifeDate DATETIME NULL,
+  reliefMoney DECIMAL(12,2) NULL,
+  StartTime DATETIME NULL,
+  EndTime DATETIME NULL,
+  reliefHour DOUBLE NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_discountcouponrecords (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  username VARCHAR(255) NULL,
+  serial VARCHAR(255) NULL,
+  deptid INT NULL,
+  carcode VARCHAR(255) NULL,
+  intime DATETIME NULL,
+  chargeruleid INT NULL,
+  devicesysid INT NULL,
+  discountroleid INT NULL,
+  discountcode VARCHAR(255) NULL,
+  amounts DECIMAL(12,2) NULL,
+  createuserid VARCHAR(255) NULL,
+  createusername VARCHAR(255) NULL,
+  createdate DATETIME NULL,
+  ReductionName VARCHAR(255) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE pb_department (
+  DeptId INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  name VARCHAR(255) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE pb_operator (
+  OperatorID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OperatorName VARCHAR(64) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_channel (
+  ChannelID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ChargeRuleID INT NULL,
+  ChannelType INT NULL,
+  ParkingLotID INT NULL,
+  Remark TEXT NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_usercarcodewhiteinfo (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CarCode VARCHAR(32) NULL,
+  WhiteType INT NOT NULL DEFAULT 1 COMMENT '1: 时段内免费, 2: 时段结束后开始计费',
+  StartTime TIME NULL,
+  EndTime TIME NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_onedayuserinfo (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CarCode VARCHAR(32) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_etcpay (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  EtcExitOrderNo VARCHAR(64) NULL,
+  ChargeRecordId INT NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE tc_xbdiscountwriteoff (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ChargeRecordID INT NULL,
+  OperatorDate DATETIME NULL,
+  ChargeMoneyCents INT NULL,
+  JMNumber VARCHAR(64) NULL,
+  JMTypeID INT NULL,
+  JMMoneyCents INT NULL,
+  CarCode VARCHAR(32) NULL
+) DEFAULT CHARSET=utf8mb4;
