@@ -946,7 +946,7 @@ namespace PakingVideo_ParkingCharge
                                 // A rate of r (0 to 10, exclusive) means the remaining fee is
                                 // charged at r tenths. For example, 40 left at rate 8 gives a
                                 // charge of 32 and relief of 8.
-                                decimal qt_zlMoney = Math.Round((decimal)(qyMoney* 0.1M * modelMCRM.JMDiscountRate)/10, 2, MidpointRounding.AwayFromZero);
+                                decimal qt_zlMoney = Math.Round((decimal)(qyMoney* 0.1M * modelMCRM.JMDiscountRate), 2, MidpointRounding.AwayFromZero);
 
                                 modelMCRM.JMMoney = qyMoney - qt_zlMoney;
                                 modelMCRM.JMMoneyLY = qyMoney - qt_zlMoney;

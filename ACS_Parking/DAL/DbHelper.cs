@@ -27,9 +27,20 @@ namespace ACS_Parking.DAL
             return cmd;
         }
 
+        /// <summary>
+        /// DATETIME columns hold whole seconds, so times are cut to the second and equal times
+        /// still match; DateTime.MinValue (unset) is stored as NULL.
+        /// </summary>
         private static object ToDb(object value)
         {
             if (value == null || (value is DateTime && (DateTime)value == DateTime.MinValue)) return DBNull.Value;
+            // DATETIME columns keep whole seconds (MariaDB cuts the fraction off), so times are compared at whole seconds too.
+            if (value is DateTime) return new DateTime(((DateTime)value).Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, ((DateTime)value).Kind);
+            if (value is DateTime)
+            {
+                DateTime time = (DateTime)value;
+                return new DateTime(time.Ticks - time.Ticks % TimeSpan.TicksPerSecond, time.Kind);
+            }
             return value;
         }
 
