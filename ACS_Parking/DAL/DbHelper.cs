@@ -34,8 +34,6 @@ namespace ACS_Parking.DAL
         private static object ToDb(object value)
         {
             if (value == null || (value is DateTime && (DateTime)value == DateTime.MinValue)) return DBNull.Value;
-            // DATETIME columns keep whole seconds (MariaDB cuts the fraction off), so times are compared at whole seconds too.
-            if (value is DateTime) return new DateTime(((DateTime)value).Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, ((DateTime)value).Kind);
             if (value is DateTime)
             {
                 DateTime time = (DateTime)value;
