@@ -377,7 +377,7 @@ namespace PakingVideo_ParkingCharge
                 double minutes = 0;//免费分钟数
 
                 // For garages, the free minutes equal the whole visit unless FieldHaveFree is set,
-                // so garage time is then charged at zero under that rule's free handling. The
+                // so garage time is then charged without that rule's free time. The
                 // entry lot itself uses the manual stop minutes instead.
                 if (item.Key != this._model_UserCrdtmIn.ParkingLotID)
                 {

@@ -307,6 +307,10 @@ namespace ACS_Parking.Commons
                 // A window ending at or before its start runs over midnight.
                 if (close <= open)
                     close = close.Add(TimeSpan.FromDays(1));
+                // A window that goes on where the last one ended (a whole-day segment over
+                // midnight) is one stretch, rounded up once.
+                long pending = 0;
+                DateTime lastEnd = DateTime.MinValue;
                 for (DateTime day = from.Date.AddDays(-1); day < to; day = day.AddDays(1))
                 {
                     DateTime a = day + open > from ? day + open : from;
@@ -314,15 +318,30 @@ namespace ACS_Parking.Commons
                     long ticks = ChargedTicks(a, b, paidFrom, paidTo);
                     if (ticks <= 0)
                         continue;
-                    decimal units = segment.UnitTime > 0 ? Math.Ceiling(ticks / (segment.UnitTime * TimeSpan.TicksPerMinute)) : 1;
-                    decimal amount = units * segment.UnitAmount;
-                    if (segment.MostAmount > 0 && amount > segment.MostAmount)
-                        amount = segment.MostAmount;
-                    sum += amount;
+                    if (a != lastEnd)
+                    {
+                        sum += SegmentAmount(segment, pending);
+                        pending = 0;
+                    }
+                    pending += ticks;
+                    lastEnd = b;
                 }
+                sum += SegmentAmount(segment, pending);
             }
             decimal dayMost = rule.Settings.AllDayMostAmount;
             return dayMost > 0 && sum > dayMost ? dayMost : sum;
+        }
+
+        /// <summary>
+        /// Started units of a stretch at the unit price, capped by the segment's own maximum.
+        /// </summary>
+        private static decimal SegmentAmount(RuleInfo segment, long ticks)
+        {
+            if (ticks <= 0)
+                return 0;
+            decimal units = segment.UnitTime > 0 ? Math.Ceiling(ticks / (segment.UnitTime * TimeSpan.TicksPerMinute)) : 1;
+            decimal amount = units * segment.UnitAmount;
+            return segment.MostAmount > 0 && amount > segment.MostAmount ? segment.MostAmount : amount;
         }
 
         /// <summary>

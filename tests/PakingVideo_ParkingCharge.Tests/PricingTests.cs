@@ -23,6 +23,7 @@ namespace PakingVideo_ParkingCharge.Tests
 
         // Rule 21: 2 per hour, 15 free minutes charged once passed, day maximum 20.
         // Rule 22: as 21 but the free minutes stay free. Rule 23: 08-20 at 2/h (segment max 10), 20-08 at 1/h.
+        // Rule 24: 1 per 45 minutes, one stretch over midnight.
         [Theory]
         [InlineData(21, 10, 10, 0)]
         [InlineData(21, 10, 180, 6)]
@@ -31,12 +32,14 @@ namespace PakingVideo_ParkingCharge.Tests
         [InlineData(22, 10, 75, 2)]
         [InlineData(23, 18, 240, 6)]
         [InlineData(23, 8, 12 * 60, 10)]
+        [InlineData(24, 23, 90, 2)]
         public void MoneyPricesAStayUnderTheRule(int ruleId, int enterHour, int minutes, decimal expected)
         {
             AddRule(21, TimeRule(15, 20, 2, 60));
             AddRule(22, TimeRule(15, 20, 2, 60, false));
             AddRule(23, "Type,TingChetime1,OnedayMoney,ShiDuanMessage,ZuShiShouFei,RemitParkTime|0&15&0"
                 + "&2,0,08:00,20:00,2,60,10,0,1,20:00,08:00,1,60,0,0&0&0&1");
+            AddRule(24, TimeRule(15, 0, 1, 45));
             var rule = TableDataCache.AllChargeruleList.Find(r => r.ChargeRuleID == ruleId);
             DateTime enter = new DateTime(2024, 3, 5, enterHour, 0, 0);
 
