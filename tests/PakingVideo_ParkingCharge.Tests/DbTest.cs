@@ -43,6 +43,7 @@ namespace PakingVideo_ParkingCharge.Tests
             ConfigInfo.IsLongUserChargeByTemp = ConfigInfo.IsDef = ConfigInfo.IsDefultInvoice = false;
             ConfigInfo.LeaveTime = 15;
             OperatorInfo.Model_operator = null;
+            ConfigInfo.publicParam.xb_change_qrcode_url = "";
         }
 
         private class TableName
