@@ -290,8 +290,8 @@ namespace ACS_Parking.Commons
         }
 
         /// <summary>
-        /// The fee of [from, to) under one rule. For each segment and each day's window of it, the
-        /// charged time inside is rounded up to whole units (e.g. 61 minutes at 60 is 2 units),
+        /// The fee of [from, to) under one rule. For each segment and each stretch of its daily
+        /// windows, the charged time inside is rounded up to whole units (e.g. 61 minutes at 60 is 2 units),
         /// times the unit price, capped by the segment's MostAmount; the sum is capped by the
         /// rule's day maximum. 0 for either cap means none.
         /// </summary>
