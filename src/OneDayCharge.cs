@@ -47,9 +47,9 @@ namespace PakingVideo_ParkingCharge
             // against it.
             if (set.ChargeType != "1")
             {
-                List<tc_onedaychargeinfo> list = !string.IsNullOrEmpty(_model_UserCrdtmIn.Serial)
-                    ? DbHelper.Query<tc_onedaychargeinfo>("select * from tc_onedaychargeinfo where Serial=@p0 order by ID limit 1", _model_UserCrdtmIn.Serial)
-                    : DbHelper.Query<tc_onedaychargeinfo>("select * from tc_onedaychargeinfo where CarCode=@p0 order by ID limit 1", _model_UserCrdtmIn.CarCode);
+                bool bySerial = !string.IsNullOrEmpty(_model_UserCrdtmIn.Serial);
+                List<tc_onedaychargeinfo> list = DbHelper.Query<tc_onedaychargeinfo>("select * from tc_onedaychargeinfo where " + (bySerial ? "Serial" : "CarCode")
+                    + "=@p0 order by ID limit 1", bySerial ? _model_UserCrdtmIn.Serial : _model_UserCrdtmIn.CarCode);
                 if (list.Count > 0 && enter >= list[0].FistInTime && enter < PeriodEnd(list[0], set))
                     cap = Math.Max(cap - list[0].TotalChargeAmount, 0);
             }

@@ -158,12 +158,20 @@ namespace ACS_Parking.BLL
 
         public Model.tc_chargerecordinfo GetModelBySerial(string serial, int parkingLotID, DateTime chargeTime, int chargeType, string chargeSource)
         {
-            return First("Serial=@p0 and ParkingLotID=@p1 and ChargeDate=@p2 and ChargeType=@p3 and ChargeSource<=>@p4", serial, parkingLotID, chargeTime, chargeType, chargeSource);
+            return SamePayment("Serial", serial, parkingLotID, chargeTime, chargeType, chargeSource);
         }
 
         public Model.tc_chargerecordinfo GetModelByCarCode(string carCode, int parkingLotID, DateTime chargeTime, int chargeType, string chargeSource)
         {
-            return First("CarCode=@p0 and ParkingLotID=@p1 and ChargeDate=@p2 and ChargeType=@p3 and ChargeSource<=>@p4", carCode, parkingLotID, chargeTime, chargeType, chargeSource);
+            return SamePayment("CarCode", carCode, parkingLotID, chargeTime, chargeType, chargeSource);
+        }
+
+        /// <summary>
+        /// The record with this plate or serial, lot, ChargeDate, ChargeType and ChargeSource.
+        /// </summary>
+        private Model.tc_chargerecordinfo SamePayment(string column, string value, int parkingLotID, DateTime chargeTime, int chargeType, string chargeSource)
+        {
+            return First(column + "=@p0 and ParkingLotID=@p1 and ChargeDate=@p2 and ChargeType=@p3 and ChargeSource<=>@p4", value, parkingLotID, chargeTime, chargeType, chargeSource);
         }
 
         public bool IsExistsByCSAndInTime(string serial, string carCode, DateTime inTime)

@@ -78,8 +78,7 @@ namespace ACS_Parking.DAL
                         for (int i = 0; i < props.Length; i++)
                         {
                             if (props[i] == null || !props[i].CanWrite || reader.IsDBNull(i)) continue;
-                            Type type = Nullable.GetUnderlyingType(props[i].PropertyType) ?? props[i].PropertyType;
-                            props[i].SetValue(model, Convert.ChangeType(reader.GetValue(i), type));
+                            props[i].SetValue(model, Convert.ChangeType(reader.GetValue(i), Plain(props[i].PropertyType)));
                         }
                         list.Add(model);
                     }
@@ -89,14 +88,20 @@ namespace ACS_Parking.DAL
         }
 
         /// <summary>
+        /// The type itself, or the type inside a Nullable.
+        /// </summary>
+        private static Type Plain(Type type)
+        {
+            return Nullable.GetUnderlyingType(type) ?? type;
+        }
+
+        /// <summary>
         /// Properties of plain value types and strings: the columns of a model.
         /// </summary>
         private static List<PropertyInfo> Columns(object model, string key)
         {
             return model.GetType().GetProperties().Where(p => p.CanRead && !string.Equals(p.Name, key, StringComparison.OrdinalIgnoreCase)
-                && (p.PropertyType == typeof(string) || (Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType).IsPrimitive
-                    || (Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType) == typeof(decimal)
-                    || (Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType) == typeof(DateTime))).ToList();
+                && (Plain(p.PropertyType).IsPrimitive || new[] { typeof(string), typeof(decimal), typeof(DateTime) }.Contains(Plain(p.PropertyType)))).ToList();
         }
 
         /// <summary>
