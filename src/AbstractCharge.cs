@@ -122,9 +122,10 @@ namespace PakingVideo_ParkingCharge
             }
             catch (Exception e)
             {
-                // If Get_TotalAmount throws, amount stays 0 and 0 is returned. If only the save
-                // throws, the amount already computed is still returned.
+                // The failure is logged and passed on, so the caller never takes it for a free
+                // stay.
                 LogFile.WriteErrorLogMessage("车牌号" + _model_UserCrdtmIn.CarCode + ",自定义算费异常：" + e.ToString());
+                throw;
             }
 
             return amount;

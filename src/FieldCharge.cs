@@ -48,7 +48,7 @@ namespace PakingVideo_ParkingCharge
 
                     if (myType == 1)
                     {
-                        if (leave <= start)
+                        if (leave <= start || enter >= end)
                         {
                         }
                         else if (start < leave && leave < end)
@@ -69,11 +69,11 @@ namespace PakingVideo_ParkingCharge
                     }
                     else if (myType == 2)
                     {
-                        // For type 2, charging starts at the window end. Leaving before it costs
-                        // nothing.
+                        // For type 2, charging starts at the window end, or at the entry when that
+                        // is later. Leaving before the window end costs nothing.
                         if (leave >= end)
                         {
-                            enter = end;
+                            if (enter < end) enter = end;
                         }
                         else
                         {
@@ -134,9 +134,9 @@ namespace PakingVideo_ParkingCharge
         {
 
             Dictionary<int, int> dic = new Dictionary<int, int>();
-            // Format is ruleId&lotId pairs separated by ';'. Empty segments are skipped. A segment
-            // without '&' or with non-numeric parts throws. A repeated rule ID keeps the last
-            // value.
+            // Format is ruleId&lotId pairs separated by ';', kept as lot ID to rule ID. Empty
+            // segments are skipped. A segment without '&' or with non-numeric parts throws. A
+            // repeated lot ID keeps the last value.
             foreach (string kv in arearules.Split(';'))
             {
 
@@ -145,7 +145,7 @@ namespace PakingVideo_ParkingCharge
                     string[] rid_pid = kv.Split('&');
                     string rid = rid_pid[0];
                     string pid = rid_pid[1];
-                    dic[Convert.ToInt32(rid)] = Convert.ToInt32(pid);
+                    dic[Convert.ToInt32(pid)] = Convert.ToInt32(rid);
                 }
 
             }
@@ -399,9 +399,8 @@ namespace PakingVideo_ParkingCharge
                                 var areaRules = AreaRules(model_chargeruleTemp.AreaRules);
                                 if (areaRules != null)
                                 {
-                                    // The AreaRules map is probed with the lot ID even though the
-                                    // rule ID is the key when it is parsed. A value of 0 means use
-                                    // the global rule. A lot not present gets rule 0, which
+                                    // The AreaRules map gives each lot its rule. A value of 0 means
+                                    // use the global rule. A lot not present gets rule 0, which
                                     // normally matches no rule and adds no fee.
                                     if (areaRules.ContainsKey(item.Value.ParkingLotID))
                                     {

@@ -155,9 +155,10 @@ namespace PakingVideo_ParkingCharge
             }
             catch (Exception ex)
             {
-                // Errors are only logged. The caller gets whatever receivableAmount had reached,
-                // which is 0 if the failure came before it was set.
+                // Errors are logged and passed on, so a failed calculation is not taken for a
+                // free stay.
                 LogFile.WriteErrorLogMessage(@"根据进场记录，出场时间计算收费金额(对外总的算费方法，所有设备算费都走这里，带out参数)," +ex.Message);
+                throw;
             }
             return receivableAmount;
         }
@@ -337,6 +338,7 @@ namespace PakingVideo_ParkingCharge
             catch (Exception ex)
             {
                 LogFile.WriteErrorLogMessage("车牌号" + model_UserCrdtmIn.CarCode + ",计算金额错误," + ex.Message);
+                throw;
             }
 
             return receivableAmount;

@@ -81,10 +81,8 @@ namespace PakingVideo_ParkingCharge
             catch (Exception ex)
             {
                 LogFile.WriteErrorLogMessage("车牌号" + _model_UserCrdtmIn.CarCode + ",计算一位多车场内切换算费异常：" + ex.ToString());
+                throw;
             }
-            // When an exception is thrown, the fee returned is whatever was added before it,
-            // possibly 0, so a failed calculation is never reported to the caller as an error.
-            return Amount;
         }
 
     }

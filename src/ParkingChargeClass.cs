@@ -1005,6 +1005,7 @@ namespace PakingVideo_ParkingCharge
             catch (Exception e)
             {
                 Util.LogFile.WriteErrorLogMessage("根据封装的缴费信息和减免集合计算费用异常" + e.ToString());
+                throw;
             }
         }
 
@@ -1305,6 +1306,8 @@ namespace PakingVideo_ParkingCharge
                             // needs a distinct time.
                             var ret = Save_BusinessByCarCode(0, payMoney, 0, "", ChargeTime.AddSeconds(-adjIndex), carCode, gItem.OperatorID, gItem.ChargeType, ChannelID, parkingLotID, InTime,
                             ChargeRuleId, TimeClass.Get_StopTime(ChargeTime.AddSeconds(-adjIndex), InTime), "", payMoney, 0, 0, chargeClassModelEx, serial);
+                            // A payment that is not saved leaves the prepayments unused.
+                            if (!ret) return false;
                             adjIndex++;
                         }
                         // The leftover is saved as a separate record with AmountType 1001. Its
@@ -1320,10 +1323,9 @@ namespace PakingVideo_ParkingCharge
                                 string guid = OperateDataClass.GetParkGUID();
                                 try
                                 {
-                                    // ChangeMoney is the overall surplus (prepaid total − used),
-                                    // not just this group's leftover. The QR code URL embeds the
-                                    // same GUID that identifies the change record.
-                                    var result = blltc_chargerecordinfo_change.Add(new tc_chargerecordinfo_change() { AddTime = ChargeTime.AddSeconds(-adjIndex), CarCode = carCode, ChangeMoney = payedMoney - usedPreMoney, GUID = guid, InTime = InTime, QRCode = string.Format(ConfigInfo.publicParam.xb_change_qrcode_url, guid), Serial = serial, Status = 0, BusinessId = chargeClassModelEx.BusinessId });
+                                    // ChangeMoney is this group's leftover. The QR code URL embeds
+                                    // the same GUID that identifies the change record.
+                                    var result = blltc_chargerecordinfo_change.Add(new tc_chargerecordinfo_change() { AddTime = ChargeTime.AddSeconds(-adjIndex), CarCode = carCode, ChangeMoney = gItem.sumMoney - subPreMoney, GUID = guid, InTime = InTime, QRCode = string.Format(ConfigInfo.publicParam.xb_change_qrcode_url, guid), Serial = serial, Status = 0, BusinessId = chargeClassModelEx.BusinessId });
                                     if (result)
                                     {
                                         Util.LogFile.WriteLogMessage("保存找零记录成功,GUID=" + guid);
@@ -1337,6 +1339,7 @@ namespace PakingVideo_ParkingCharge
                             else
                             {
                                 Util.LogFile.WriteLogMessage(string.Format("保存预找零收费记录失败,卡号={0},车牌={1},进场时间={2},金额={3}", serial, carCode, InTime, gItem.sumMoney - subPreMoney));
+                                return false;
                             }
                         }
                         subPreMoney -= payMoney;

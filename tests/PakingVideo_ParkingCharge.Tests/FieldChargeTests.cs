@@ -91,21 +91,24 @@ namespace PakingVideo_ParkingCharge.Tests
         }
 
         [Theory]
-        [InlineData(1, 20, 1, 20)]   // type 1, left after the window: 8-12 and 14-20
-        [InlineData(1, 13, 1, 8)]    // type 1, left inside the window: up to 12
-        [InlineData(1, 11, 1, 6)]    // type 1, left before the window
-        [InlineData(2, 20, 1, 12)]   // type 2: from the window end
-        [InlineData(2, 13, 1, 0)]    // type 2, left before the window end
-        [InlineData(1, 20, 1001, 24)] // rules of 1000 and up ignore the whitelist
-        public void WhitelistWindowSetsTheChargedPart(int whiteType, int leaveHour, int ruleId, int expected)
+        [InlineData(1, 8, 20, 1, 20)]   // type 1, left after the window: 8-12 and 14-20
+        [InlineData(1, 8, 13, 1, 8)]    // type 1, left inside the window: up to 12
+        [InlineData(1, 8, 11, 1, 6)]    // type 1, left before the window
+        [InlineData(1, 15, 20, 1, 10)]  // type 1, came after the window: 15-20
+        [InlineData(2, 8, 20, 1, 12)]   // type 2: from the window end
+        [InlineData(2, 8, 13, 1, 0)]    // type 2, left before the window end
+        [InlineData(2, 15, 20, 1, 10)]  // type 2, came after the window end: from the entry
+        [InlineData(1, 8, 20, 1001, 24)] // rules of 1000 and up ignore the whitelist
+        public void WhitelistWindowSetsTheChargedPart(int whiteType, int enterHour, int leaveHour, int ruleId, int expected)
         {
             var rule = AddRule(1, TimeRule(0, 0, 2, 60));
             if (ruleId != 1)
                 rule = AddRule(ruleId, TimeRule(0, 0, 2, 60), childRuleId: 1);
             Exec("insert into tc_usercarcodewhiteinfo (CarCode, WhiteType, StartTime, EndTime) values (@p0,@p1,'12:00','14:00')", Car, whiteType);
-            var entry = AddEntry(Car, Enter, ruleId);
+            var enter = Enter.Date.AddHours(enterHour);
+            var entry = AddEntry(Car, enter, ruleId);
 
-            Assert.Equal(expected, new HolidaysMoney().GetTotalAmount(entry, Enter, Enter.Date.AddHours(leaveHour), rule, 0));
+            Assert.Equal(expected, new HolidaysMoney().GetTotalAmount(entry, enter, Enter.Date.AddHours(leaveHour), rule, 0));
         }
 
         [Theory]
@@ -123,6 +126,35 @@ namespace PakingVideo_ParkingCharge.Tests
 
             // 2 h under the given rule at 2, then 2 h under the card's rule at 5.
             Assert.Equal(expected, new HolidaysMoney().GetTotalAmount(entry, Enter, Enter.AddHours(4), rule, 0));
+        }
+
+        [Fact]
+        public void AMissingCardRuleFailsThePricingInsteadOfChargingPart()
+        {
+            ConfigInfo.IsLongUserToTemp = true;
+            var rule = AddRule(1, TimeRule(0, 0, 2, 60));
+            Exec("insert into tc_userinfo (CarCode, ChargeRuleID, Bgndt, Enddt, UserName) values (@p0,2,@p1,@p2,'张三')", Car, Today.AddYears(-1), Today.AddYears(1));
+            Exec("insert into tc_longusertocasualuser (CarCode, InTime, LastUserOutTime) values (@p0,@p1,@p2)", Car, Enter, Enter.AddHours(2));
+            var entry = AddEntry(Car, Enter, 1);
+
+            Assert.ThrowsAny<Exception>(() => new HolidaysMoney().GetTotalAmount(entry, Enter, Enter.AddHours(4), rule, 0));
+            Assert.ThrowsAny<Exception>(() => new HolidaysMoney().GetReceivableAmount(entry, Enter.AddHours(4)));
+        }
+
+        [Fact]
+        public void AreaRulesGiveAGarageItsRuleUnderAGlobalRule()
+        {
+            var entry = FieldStay(TimeRule(0, 0, 5, 60), 60, 120);
+            AddRule(3, TimeRule(0, 0, 3, 60));
+            var rule = AddRule(1001, TimeRule(0, 0, 2, 60), childRuleId: 1);
+            Exec("update tc_chargerule set AreaRules='3&2' where ChargeRuleID=1001");
+            TableDataCache.AllChargeruleList = null;
+            // An expired subscription takes the area rules: rule 3 for garage lot 2.
+            Exec("insert into tc_userinfo (CarCode, ChargeRuleID, Bgndt, Enddt, UserName) values (@p0,1001,@p1,@p2,'张三')", Car, Today.AddYears(-2), Today.AddYears(-1));
+            entry.ChargeRuleID = 1001;
+
+            // 2 h on the ground at 2 per hour, 1 h in the garage at 3 per hour.
+            Assert.Equal(7m, new HolidaysMoney().GetTotalAmount(entry, entry.Crdtm, Leave, rule, 0));
         }
     }
 }

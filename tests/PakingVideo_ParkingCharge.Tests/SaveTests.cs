@@ -237,6 +237,18 @@ namespace PakingVideo_ParkingCharge.Tests
         }
 
         [Fact]
+        public void EachChangeRecordHoldsItsOwnGroupsLeftover()
+        {
+            AddPrepay("粤E00003", 6, 0, 1, PayTime.AddHours(-3));
+            AddPrepay("粤E00003", 4, 2, 2, PayTime.AddHours(-2));
+
+            Assert.True(new ParkingChargeClass().Save_PreBusiness("", "粤E00003", "", InTime, 1, PayTime, 5, 3, 1, "1小时", 0));
+
+            var changes = ACS_Parking.DAL.DbHelper.Query<tc_chargerecordinfo_change>("select * from tc_chargerecordinfo_change order by ChangeMoney");
+            Assert.Equal(new[] { 1m, 4m }, changes.Select(c => c.ChangeMoney));
+        }
+
+        [Fact]
         public void PrepaymentsBelowAmountUsedAreRefused()
         {
             AddPrepay("粤E00002", 5, 0, 1, PayTime.AddHours(-1));
