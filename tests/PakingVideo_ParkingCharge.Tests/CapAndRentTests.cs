@@ -5,7 +5,7 @@ using Xunit;
 namespace PakingVideo_ParkingCharge.Tests
 {
     /// <summary>
-    /// Daily / cycle cap across visits (J7) and the rent-pay overtime amount (J18).
+    /// Daily / cycle cap across visits and the rent-pay overtime amount.
     /// </summary>
     public class CapAndRentTests : DbTest
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace PakingVideo_ParkingCharge.Tests
 {
     /// <summary>
-    /// Field-in-field charging (J4), whitelist windows (J5) and one space for several cars (J6).
+    /// Field-in-field charging, whitelist windows and one space for several cars.
     /// </summary>
     public class FieldChargeTests : DbTest
     {

@@ -26,7 +26,7 @@ namespace PakingVideo_ParkingCharge.Tests
             return Convert.ToDecimal(Scalar(sql, args));
         }
 
-        // J10: a discount, a time and a money coupon each take their share of the fee.
+        // A discount, a time and a money coupon each take their share of the fee.
         [Fact]
         public void CouponsReduceTheFeeInTurn()
         {
@@ -91,7 +91,7 @@ namespace PakingVideo_ParkingCharge.Tests
             Assert.Equal("券B,券A@2", charge.GetReductionNameByMallConsumerReliefModelList("", unknown));
         }
 
-        // J10: a relief record per coupon, a coupon record for kind 203, a write-off in cents for 行呗.
+        // A relief record per coupon, a coupon record for kind 203, a write-off in cents for 行呗.
         [Fact]
         public void CouponRecordsAreSaved()
         {
@@ -115,7 +115,7 @@ namespace PakingVideo_ParkingCharge.Tests
             Assert.Equal(1L, Scalar("select count(*) from tc_xbdiscountwriteoff"));
         }
 
-        // J11: window, hour and money reliefs add up; saving records them and consumes hour and money rows.
+        // Window, hour and money reliefs add up; saving records them and consumes hour and money rows.
         [Fact]
         public void WebReliefIsComputedAndSaved()
         {
