@@ -499,7 +499,7 @@ namespace PakingVideo_ParkingCharge
                             var contentTemp = _listContent.FirstOrDefault(p => p.ParkingLotID == item.parkLotIDTemp);
                             if (contentTemp != null)
                             {
-                                contentTemp.AmountMoney -= decimal.Parse(item.chargeMoneyTemp.ToString());
+                                contentTemp.AmountMoney -= item.chargeMoneyTemp.Value;
                                 list_content.Add(contentTemp);
                             }
                         }

@@ -293,7 +293,7 @@ namespace PakingVideo_ParkingCharge
                     if (ReceivedAmount + ReductionCost - currentReceivedAmount >= thisAmount && (chargeEnd - localEnd).TotalMinutes <= ConfigInfo.LeaveTime)
                     {
                         LogFile.WriteLogMessage(model_UserCrdtmIn.CarCode + "上次缴费已交清，且距离缴费时间小于等于15分钟内，免费出场");
-                        return new decimal(0);
+                        return 0;
                     }
 
                 }
@@ -462,9 +462,9 @@ namespace PakingVideo_ParkingCharge
                         ListChargeTime.Add(m.ChargeDate);
 
                         //dicChargeTypeShowIndex存在此收费类型，存储收费类型的总计费用
-                        if (dicChargeTypeShowIndex.ContainsKey(int.Parse(m.ChargeType.ToString())))
+                        if (dicChargeTypeShowIndex.ContainsKey(m.ChargeType))
                         {
-                            dicChargeTypeShowIndex[int.Parse(m.ChargeType.ToString())] += Convert.ToDecimal(m.ChargeMoney) - Convert.ToDecimal(m.ChargeAmount) - m.ReductionAmount - Convert.ToDecimal(m.IsCharge ? m.NotChargeAmount : 0);
+                            dicChargeTypeShowIndex[m.ChargeType] += Convert.ToDecimal(m.ChargeMoney) - Convert.ToDecimal(m.ChargeAmount) - m.ReductionAmount - Convert.ToDecimal(m.IsCharge ? m.NotChargeAmount : 0);
                         }
                         
                     }
@@ -585,7 +585,7 @@ namespace PakingVideo_ParkingCharge
             try
             {
                 ACS_Parking.Model.tc_userinfo users = bll_user.GetModelByCarCode(carCode);
-                ACS_Parking.Model.tc_chargerule modelrule = bll_chargerule.GetModel(Convert.ToInt32(chargeRuleId));
+                ACS_Parking.Model.tc_chargerule modelrule = bll_chargerule.GetModel(chargeRuleId);
                 ACS_Parking.Model.tc_chargerule modelruleTemp
                     = new ACS_Parking.Model.tc_chargerule();
                 string strTempUserFreeTime = string.Empty;
@@ -609,7 +609,7 @@ namespace PakingVideo_ParkingCharge
                     {
                         if (ConfigInfo.IsLongUserChargeByTemp)
                         {
-                            if (!(int.Parse(modelrule.AllFilesName.Substring(modelrule.AllFilesName.LastIndexOf(',') + 1, modelrule.AllFilesName.Length - (modelrule.AllFilesName.LastIndexOf(',') + 1))) == -1))
+                            if (int.Parse(modelrule.AllFilesName.Substring(modelrule.AllFilesName.LastIndexOf(',') + 1, modelrule.AllFilesName.Length - (modelrule.AllFilesName.LastIndexOf(',') + 1))) != -1)
                             {
                                 modelruleTemp = bll_chargerule.GetModel(int.Parse(modelrule.AllFilesName.Substring(modelrule.AllFilesName.LastIndexOf(',') + 1, modelrule.AllFilesName.Length - (modelrule.AllFilesName.LastIndexOf(',') + 1))));
                                 strTempUserFreeTime = modelruleTemp.AllFilesName.Split('&')[6];
@@ -631,9 +631,9 @@ namespace PakingVideo_ParkingCharge
                     {
                         // A user within the valid period uses the child rule's free time; a
                         // ChildRuleID of -1 gives 0 free time with charging after it.
-                        if (!(Convert.ToInt32(modelrule.ChildRuleID) == -1))
+                        if (modelrule.ChildRuleID != -1)
                         {
-                            modelruleTemp = bll_chargerule.GetModel(Convert.ToInt32(modelrule.ChildRuleID));
+                            modelruleTemp = bll_chargerule.GetModel(modelrule.ChildRuleID);
                             strTempUserFreeTime = modelruleTemp.AllFilesName.Split('&')[6];
                             strRuleFreeTime = modelruleTemp.AllFilesName.Split('&')[1];
                         }
@@ -682,10 +682,10 @@ namespace PakingVideo_ParkingCharge
             {
                 // A rule ID of -1, or any rule other than 10007, gives 0 free minutes and charging
                 // after free time.
-                if (!(chargeRuleId==-1))
+                if (chargeRuleId != -1)
                 {
                     ACS_Parking.Model.tc_chargerule modelrule
-                   = bll_chargerule.GetModel(Convert.ToInt32(chargeRuleId));
+                   = bll_chargerule.GetModel(chargeRuleId);
 
 
                     if (modelrule.ChargeNo == 10007)
@@ -758,7 +758,7 @@ namespace PakingVideo_ParkingCharge
                     // half away from zero; for example 1800 seconds gives 1800 * 0.1 / 60 = 3.
                     // dueLeavingTime uses the unscaled seconds, so the two outputs are not in the
                     // same unit.
-                    remainLeaveTime = (int)Math.Round((decimal)remainSeconds * 0.1M / 60, 0, MidpointRounding.AwayFromZero);
+                    remainLeaveTime = (int)Math.Round(remainSeconds * 0.1M / 60, 0, MidpointRounding.AwayFromZero);
                     if (remainLeaveTime < 0) remainLeaveTime = 0;
                 }
                 else
@@ -809,7 +809,7 @@ namespace PakingVideo_ParkingCharge
             }
             catch (Exception ex)
             {
-                Util.LogFile.WriteErrorLogMessage("获取剩余免费时间出错！！" + ex.Message.ToString());
+                Util.LogFile.WriteErrorLogMessage("获取剩余免费时间出错！！" + ex.Message);
             }
 
             return Rest;
@@ -858,7 +858,7 @@ namespace PakingVideo_ParkingCharge
             }
             catch (Exception ex)
             {
-                Util.LogFile.WriteErrorLogMessage("获取下一个计费节点出错！！" + ex.Message.ToString());
+                Util.LogFile.WriteErrorLogMessage("获取下一个计费节点出错！！" + ex.Message);
             }
 
           
@@ -948,7 +948,7 @@ namespace PakingVideo_ParkingCharge
                                 // A rate of r (0 to 10, exclusive) means the remaining fee is
                                 // charged at r tenths. For example, 40 left at rate 8 gives a
                                 // charge of 32 and relief of 8.
-                                decimal qt_zlMoney = Math.Round((decimal)(qyMoney* 0.1M * modelMCRM.JMDiscountRate), 2, MidpointRounding.AwayFromZero);
+                                decimal qt_zlMoney = Math.Round(qyMoney* 0.1M * modelMCRM.JMDiscountRate, 2, MidpointRounding.AwayFromZero);
 
                                 modelMCRM.JMMoney = qyMoney - qt_zlMoney;
                                 modelMCRM.JMMoneyLY = qyMoney - qt_zlMoney;

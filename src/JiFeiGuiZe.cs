@@ -319,7 +319,7 @@ namespace PakingVideo_ParkingCharge
                 // Whole stay minus covered seconds, rounded up to whole hours. For example, a
                 // 10-hour stay with 8 hours covered leaves 7200 seconds, which is 2 hours; at
                 // priceOvT 5 that is 10. Any leftover of 1 second already counts as one hour.
-                decimal total = Math.Ceiling((decimal)((((leave - enter).TotalSeconds - SecondTotal) * 1.0) / 60.0 / 60.0));
+                decimal total = Math.Ceiling((decimal)(((leave - enter).TotalSeconds - SecondTotal) / 60.0 / 60.0));
                 // The covered time can exceed the stay if windows overlap, so a negative hour
                 // count is clamped to 0.
                 if (total < 0) total = 0;

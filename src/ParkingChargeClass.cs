@@ -83,13 +83,13 @@ namespace PakingVideo_ParkingCharge
                 if (!string.IsNullOrEmpty(Serial))
                 {
                     model_predetermine = bll_user.GetModelBySerial(Serial);
-                    model_Business = bll_chargerecordinfo.GetModelBySerial(Serial, parkingLotID, ChargeTime, (int)ChargeType, chargeClassModelEx.ChargeSource);
+                    model_Business = bll_chargerecordinfo.GetModelBySerial(Serial, parkingLotID, ChargeTime, ChargeType, chargeClassModelEx.ChargeSource);
                 }
                 else
                 {
                     model_predetermine = bll_user.GetModelByCarCode(CarCode);
                     CarType = gateClass.GetCarType(CarCode);
-                    model_Business = bll_chargerecordinfo.GetModelByCarCode(CarCode, parkingLotID, ChargeTime, (int)ChargeType, chargeClassModelEx.ChargeSource);
+                    model_Business = bll_chargerecordinfo.GetModelByCarCode(CarCode, parkingLotID, ChargeTime, ChargeType, chargeClassModelEx.ChargeSource);
                 }
 
                 // A record with the same plate or serial, lot, charge time, type and source
@@ -144,7 +144,7 @@ namespace PakingVideo_ParkingCharge
                                 }
                                 catch (Exception ex)
                                 {
-                                    LogFileCode.Write_SystemErrorLogs("未找零金额大于0作为异常保存成功,异常内容:" + "未找零金额:" + model_chargerecord_list[i].NotChargeAmount + ",车牌号码:" + model_chargerecord_list[i].CarCode + ",进场时间:" + Convert.ToDateTime(model_chargerecord_list[i].InTime).ToString("yyyy-MM-dd HH:mm:ss") + "异常原因：" + ex.Message.ToString(), EnumErrorType.App);
+                                    LogFileCode.Write_SystemErrorLogs("未找零金额大于0作为异常保存成功,异常内容:" + "未找零金额:" + model_chargerecord_list[i].NotChargeAmount + ",车牌号码:" + model_chargerecord_list[i].CarCode + ",进场时间:" + Convert.ToDateTime(model_chargerecord_list[i].InTime).ToString("yyyy-MM-dd HH:mm:ss") + "异常原因：" + ex.Message, EnumErrorType.App);
                                 }
                             }
                             return true;
@@ -500,11 +500,11 @@ namespace PakingVideo_ParkingCharge
                         var fileInfos = item.GetFiles();
                         foreach (var fi in fileInfos)
                         {
-                            if (fi.Name.Contains("n") == true)
+                            if (fi.Name.Contains("n"))
                             {
                                 // The text after the first 'n' in the file name is read as
                                 // yyyyMMddHHmmss. Photos older than 5 minutes are left out.
-                                string _fileTime = fi.Name.Split('n')[1].ToString();
+                                string _fileTime = fi.Name.Split('n')[1];
                                 try
                                 {
                                     DateTime _jpgTime = Convert.ToDateTime(_fileTime.Substring(0, 4) + "-" + _fileTime.Substring(4, 2) + "-" + _fileTime.Substring(6, 2) + " " + _fileTime.Substring(8, 2) + ":" + _fileTime.Substring(10, 2) + ":" + _fileTime.Substring(12, 2));

@@ -183,7 +183,7 @@ namespace PakingVideo_ParkingCharge
         /// <param name="carcodereliefTime"></param>
         private decimal GetReductionMoenyByRefTime(tc_carcoderelief carcodereliefTime)
         {
-            decimal jmMoney = new decimal(0);
+            decimal jmMoney = 0;
             // In one mode the waiver is the fee minus what is charged from chargeStart plus the
             // free hours to chargeEnd. In the other it is the fee for the first free hours alone.
             // The two can differ when the tariff is not linear.
@@ -212,7 +212,7 @@ namespace PakingVideo_ParkingCharge
         /// <param name="carcodereliefMoney"></param>
         private decimal GetReductionMoenyByMoney(tc_carcoderelief carcodereliefMoney)
         {
-            decimal jmMoney = new decimal(0);
+            decimal jmMoney = 0;
             if ((totalAmount - webJMTotalAmount) < carcodereliefMoney.reliefMoney)
                 jmMoney = totalAmount - webJMTotalAmount;
             else
@@ -299,7 +299,7 @@ namespace PakingVideo_ParkingCharge
                             JMRecord.JMTypeId = ChargeJMList[0].JMTypeId;
                             JMRecord.JMMoney = c.reliefMoney; //减免金额
                             JMRecord.JMTime = c.reliefHour; //减免时间
-                            JMRecord.JMDiscount = new decimal(0);  //减免折扣
+                            JMRecord.JMDiscount = 0;  //减免折扣
                             JMRecord.OperatorId = OperatorInfo.Model_operator.OperatorID.ToString();  //减免操作员ID
                             JMRecord.OperatorDate = chargeEnd;
                             ACS_Parking.BLL.tc_Charge_JMRecord JMRecordBLL = new ACS_Parking.BLL.tc_Charge_JMRecord();
