@@ -46,7 +46,6 @@ namespace PakingVideo_ParkingCharge
             decimal receivedAmount = 0;
             decimal reductionCost = 0;
             decimal noChargePrice = 0;
-            int chargeRuleID = model_UserCrdtmIn.ChargeRuleID;
             int chargeNo = -1;
             string outAlertMessage = "";
             List<DateTime> ListChargeTime = new List<DateTime>();
@@ -76,7 +75,6 @@ namespace PakingVideo_ParkingCharge
             ReceivedAmount = 0;
             TotalAmount =0;
             bool searchFlag = false;
-            int chargeNo = 0;
             outAlertType = -1;
             outAlertMessage = "";
             ListChargeTime = new List<DateTime>();
@@ -183,7 +181,6 @@ namespace PakingVideo_ParkingCharge
             ReceivedAmount = 0;
             ReductionCost = 0;
             decimal notChargePrice = 0;
-            int chargeRuleID = model_UserCrdtmIn.ChargeRuleID;
             JMMony = 0;
             DiscountTimes = 0;
             OutNo = 0;
@@ -915,9 +912,8 @@ namespace PakingVideo_ParkingCharge
                     List<MallConsumerReliefModel> AllFreeList = MallConsumerReliefModelList.FindAll(m => m.isAllFree);
                     if (AllFreeList != null)
                     {
-                        foreach (MallConsumerReliefModel item in AllFreeList)
+                        foreach (MallConsumerReliefModel modelMCRM in AllFreeList)
                         {
-                            MallConsumerReliefModel modelMCRM = item;
                             // The first full-free coupon takes the whole fee; any further ones
                             // find the total already reached.
                             if (totaljmMoney < chargeMoney)
@@ -938,9 +934,8 @@ namespace PakingVideo_ParkingCharge
                     List<MallConsumerReliefModel> DiscountList = MallConsumerReliefModelList.FindAll(m => !m.isAllFree && m.JMDiscountRate > 0 && m.JMDiscountRate < 10);
                     if (DiscountList != null)
                     {
-                        foreach (MallConsumerReliefModel item in DiscountList)
+                        foreach (MallConsumerReliefModel modelMCRM in DiscountList)
                         {
-                            MallConsumerReliefModel modelMCRM = item;
                             if (totaljmMoney < chargeMoney)
                             {
                                 decimal qyMoney = chargeMoney - totaljmMoney;
@@ -972,9 +967,8 @@ namespace PakingVideo_ParkingCharge
                         // it on top of the time-based relief, so earlier relief is not lost.
                         totaljmMoneyLY = totaljmMoney;
 
-                        foreach (MallConsumerReliefModel item in TimeList)
+                        foreach (MallConsumerReliefModel modelMCRM in TimeList)
                         {
-                            MallConsumerReliefModel modelMCRM = item;
                             string msg = "";
                             try
                             {

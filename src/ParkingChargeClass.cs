@@ -329,7 +329,6 @@ namespace PakingVideo_ParkingCharge
             {
                 //插入收费记录
                 tc_chargerecordinfobyparkinglot model_chargerecordinfobyparkinglot = new tc_chargerecordinfobyparkinglot();
-                ACS_Parking.Model.tc_chargequerycost model_Earliest = null;
                 ACS_Parking.BLL.tc_chargerecordinfobyparkinglot bll_chargeReocrdByPL = new ACS_Parking.BLL.tc_chargerecordinfobyparkinglot();
                 //判定是否扫描电子屏二维码，方便查询统计计算
                 ACS_Parking.BLL.tc_chargequerycost bll_chargequerycost = new ACS_Parking.BLL.tc_chargequerycost();
@@ -441,8 +440,7 @@ namespace PakingVideo_ParkingCharge
                         // split a later payment.
                         foreach (var item in model_chargeQueryCost_list)
                         {
-                            model_Earliest = item;
-                            bll_chargequerycost.Delete(model_Earliest.RecordId);
+                            bll_chargequerycost.Delete(item.RecordId);
                         }
                         // Fee queries older than 30 days are purged as well. This happens only
                         // when a query for this stay was found.
@@ -452,8 +450,7 @@ namespace PakingVideo_ParkingCharge
                         {
                             foreach (var item in model_chargeQueryCost_list_expire)
                             {
-                                model_Earliest = item;
-                                bll_chargequerycost.Delete(model_Earliest.RecordId);
+                                bll_chargequerycost.Delete(item.RecordId);
                             }
                         }
                     }
@@ -557,7 +554,6 @@ namespace PakingVideo_ParkingCharge
                 decimal TotalHasCharageMoney1 = 0;//当天已经缴费的总金额
                 decimal ChargeCost = 0;//也缴费金额
                 List<DateTime> chargerecordintimelist = new List<DateTime>();//进场时间的集合
-                DateTime LastOutTime = DateTime.Now;//不能代表最后一次出场时间
                 int HolidayRuleId = -1;
                 string CarType = string.Empty;//VIP车类型
                 decimal TempPreMoneyCharge = 0;//临时车预缴费
@@ -985,7 +981,6 @@ namespace PakingVideo_ParkingCharge
                         // pay time.
                         if (chargeMoney <= 0)
                         {
-                            ValidationGateClass gateClass = new ValidationGateClass();
                             chargeMoney = GetReceivableAmount(modeltc_usercrdtm_in, payTime, 0);
                         }
                         if (mallConsumerReliefModelList != null && mallConsumerReliefModelList.Count > 0)
