@@ -15,7 +15,7 @@ namespace PakingVideo_ParkingCharge
         protected view_deptuser _model_deptuser = null;
         protected DateTime? _start = null;
         protected DateTime? _end = null;
-        private bool flag = false;
+        private bool isSaveChargeQuery = false;
 
         /// <summary>
         /// 抽象方法，供子类重写：真正的计算
@@ -66,7 +66,7 @@ namespace PakingVideo_ParkingCharge
         /// <summary>
         /// 否保存计费记录-保存计算过程
         /// </summary>
-        public bool IsSaveChargeQuery { get => flag; set => flag = value; }
+        public bool IsSaveChargeQuery { get => isSaveChargeQuery; set => isSaveChargeQuery = value; }
 
         /// <summary>
         /// 初始化月租的有效时间

@@ -314,7 +314,7 @@ namespace PakingVideo_ParkingCharge
             // This resets a shared static flag. MoneyByJudeFieldCharge checks it before entering
             // the field-charge path, so the reset affects later calls as well.
             ACS_Parking.Commons.ConfigInfo.IsSetChargeRuleID = false;
-            ACS_Parking.Model.tc_parkinglotinfo tc_parkinglotifno = ACS_Parking.Commons.TableDataCache.AllParkinglotinfoList.Find(b => b.ParentId == 0);
+            ACS_Parking.Model.tc_parkinglotinfo tc_parkinglotinfo = ACS_Parking.Commons.TableDataCache.AllParkinglotinfoList.Find(b => b.ParentId == 0);
             ACS_Parking.Model.tc_channel tc_channel;
             for (int i = 0; i < list_OldUsercrdtm.Count; i++)
             {
@@ -322,7 +322,7 @@ namespace PakingVideo_ParkingCharge
                 // When an exit-type channel whose main channel is this record's channel appears as
                 // the very next record, outside the ground lot and with the same direction, the
                 // pair is collapsed. Only the second record is kept and the loop steps past it.
-                if (tc_channel != null && tc_parkinglotifno != null && tc_channel.ParkingLotID != tc_parkinglotifno.RecordId && list_OldUsercrdtm.Count > i + 1 && tc_channel.ChannelID == list_OldUsercrdtm[i + 1].ChannelID && list_OldUsercrdtm[i].InOrOut == list_OldUsercrdtm[i + 1].InOrOut)
+                if (tc_channel != null && tc_parkinglotinfo != null && tc_channel.ParkingLotID != tc_parkinglotinfo.RecordId && list_OldUsercrdtm.Count > i + 1 && tc_channel.ChannelID == list_OldUsercrdtm[i + 1].ChannelID && list_OldUsercrdtm[i].InOrOut == list_OldUsercrdtm[i + 1].InOrOut)
                 {
                     listAll_usercrdtm.Add(list_OldUsercrdtm[i + 1]);
                     i++;

@@ -15,7 +15,7 @@ namespace PakingVideo_ParkingCharge
         /// Holds the ID given to the generated free rule; Money passes it as the child rule when a
         /// rule's ChildRuleID is -1.
         /// </summary>
-        private static int ChargeRuleID = 0;
+        private static int FreeChargeRuleID = 0;
         /// <summary>
         /// Set only when the config marks this process as client or server; otherwise Money calls
         /// Init again on every request.
@@ -57,16 +57,16 @@ namespace PakingVideo_ParkingCharge
                     if (i < chargerules.Count)
                     {
                         HolidayApiUtil.SetChargeRule(listReturn[i]);
-                        // ChargeRuleID ends as the highest loaded ID plus one; with loaded IDs 1,
+                        // FreeChargeRuleID ends as the highest loaded ID plus one; with loaded IDs 1,
                         // 3 and 7 it becomes 8, and the fallback rule is registered as 8.
-                        if (listReturn[i].ChargeRuleID >= ChargeRuleID)
-                            ChargeRuleID = listReturn[i].ChargeRuleID + 1;
+                        if (listReturn[i].ChargeRuleID >= FreeChargeRuleID)
+                            FreeChargeRuleID = listReturn[i].ChargeRuleID + 1;
                     }
                     else
                     {
                         ACS_Parking.Model.tc_chargerule chargerule_new = new ACS_Parking.Model.tc_chargerule
                         {
-                            ChargeRuleID = ChargeRuleID,
+                            ChargeRuleID = FreeChargeRuleID,
                             ChargeRuleName = "免费收费",
                             UserType = 1,
                             ChargeNo = 10007,
@@ -178,11 +178,11 @@ namespace PakingVideo_ParkingCharge
                 }
                 // Any return kind other than Money or Rests falls through to Stepa.
                 if (holidayApiUtilReturn == HolidayApiUtilReturn.Money)
-                    money = HolidayApiUtil.Money(enter, leave, chargemode, jmstop, start, end, childruleid == -1 ? ChargeRuleID : childruleid, rule_wid, rule_hid, rule_whallid, rule_hhallid);
+                    money = HolidayApiUtil.Money(enter, leave, chargemode, jmstop, start, end, childruleid == -1 ? FreeChargeRuleID : childruleid, rule_wid, rule_hid, rule_whallid, rule_hhallid);
                 else if (holidayApiUtilReturn == HolidayApiUtilReturn.Rests)
-                    money = HolidayApiUtil.Rests(enter, leave, chargemode, jmstop, start, end, childruleid == -1 ? ChargeRuleID : childruleid, rule_wid, rule_hid, rule_whallid, rule_hhallid);
+                    money = HolidayApiUtil.Rests(enter, leave, chargemode, jmstop, start, end, childruleid == -1 ? FreeChargeRuleID : childruleid, rule_wid, rule_hid, rule_whallid, rule_hhallid);
                 else
-                    money = HolidayApiUtil.Stepa(enter, leave, chargemode, jmstop, start, end, childruleid == -1 ? ChargeRuleID : childruleid, rule_wid, rule_hid, rule_whallid, rule_hhallid);
+                    money = HolidayApiUtil.Stepa(enter, leave, chargemode, jmstop, start, end, childruleid == -1 ? FreeChargeRuleID : childruleid, rule_wid, rule_hid, rule_whallid, rule_hhallid);
             }
             catch (Exception ex)
             {

@@ -551,17 +551,17 @@ namespace PakingVideo_ParkingCharge
         {
             try
             {
-                decimal TotalHasCharageMoney1 = 0;//当天已经缴费的总金额
-                decimal ChargeCost = 0;//也缴费金额
-                List<DateTime> chargerecordintimelist = new List<DateTime>();//进场时间的集合
-                int HolidayRuleId = -1;
-                string CarType = string.Empty;//VIP车类型
+                decimal ReductionCost = 0;//减免金额
+                decimal NotChargeAmount = 0;//未找零金额
+                List<DateTime> ListChargeTime = new List<DateTime>();//缴费时间的集合
+                int OutAlertType = -1;
+                string OutAlertMessage = string.Empty;
                 decimal TempPreMoneyCharge = 0;//临时车预缴费
-                decimal receivedcash = Get_ReceivedCharegeByCarCode("", CarCode, parkingLotId, InTime, out TotalHasCharageMoney1, out ChargeCost, out chargerecordintimelist, out HolidayRuleId, out CarType, out TempPreMoneyCharge, "", true);//已经收费的金额
-                // This is the amount actually collected for the stay. Prepaid money is subtracted
+                decimal receivedcash = Get_ReceivedCharegeByCarCode("", CarCode, parkingLotId, InTime, out ReductionCost, out NotChargeAmount, out ListChargeTime, out OutAlertType, out OutAlertMessage, out TempPreMoneyCharge, "", true);//已经收费的金额
+                // This is the amount paid and waived for the stay. Prepaid money is subtracted
                 // because it is already counted elsewhere. When the result is zero, no cap record
                 // is written.
-                decimal ChargeMoney = receivedcash + TotalHasCharageMoney1 - TempPreMoneyCharge;
+                decimal ChargeMoney = receivedcash + ReductionCost - TempPreMoneyCharge;
                 Util.LogFile.WriteLogMessage("保存包天计费，查询已收金额：" + ChargeMoney);
                 if (ChargeMoney == 0) return;
                 // Vehicles without a readable plate are never tracked for the daily cap, because
