@@ -158,14 +158,14 @@ namespace PakingVideo_ParkingCharge
                     return true;
                 }
 
-                var RedutionType = 0;
+                var ReductionType = 0;
                 if (!string.IsNullOrEmpty(ReductionName))
                 {
                     try
                     {
                         // ReductionName has the form "name@type". If the part after '@' is missing
                         // or not numeric, the type stays 0 and the name is left as it was.
-                        RedutionType = int.Parse(ReductionName.Split('@')[1]);
+                        ReductionType = int.Parse(ReductionName.Split('@')[1]);
                         ReductionName = ReductionName.Split('@')[0];
                     }
                     catch
@@ -179,9 +179,9 @@ namespace PakingVideo_ParkingCharge
                 }
                 // Reduction type 5 attaches the disabled-driver photos, but only when IsDef is
                 // enabled.
-                if (RedutionType == 5 && ConfigInfo.IsDef)
+                if (ReductionType == 5 && ConfigInfo.IsDef)
                 {
-                    model.DeformityImage = GetPictruePathName(CarCode);
+                    model.DeformityImage = GetPicturePathName(CarCode);
                     model.CarType = (int)DriveType.DefKingdee_Dealed;
                 }
                 else
@@ -250,7 +250,7 @@ namespace PakingVideo_ParkingCharge
                 model.RealChargeAmount = RealChargeAmount;
                 model.ChargeDate = ChargeTime;
                 model.ReductionAmount = ReductionMoney;
-                model.ReductionType = RedutionType;
+                model.ReductionType = ReductionType;
                 model.ReductionsName = ReductionName;
                 model.ChargeType =ChargeType;
                 model.ChannelID = ChannelID;
@@ -288,7 +288,7 @@ namespace PakingVideo_ParkingCharge
                         bRet = true;
                         //保存场区明细信息
                         if (ConfigInfo.IsFieldCharge)
-                            SaveChargeRecodeInfoByParkingLot(model);
+                            SaveChargeRecordInfoByParkingLot(model);
                         // The extension row is written only after the main record has an ID,
                         // because it is keyed by that ID.
                         tc_chargerecordinfo_ex chargerecordEx = new tc_chargerecordinfo_ex();
@@ -323,13 +323,13 @@ namespace PakingVideo_ParkingCharge
         /// 保存停车场（区域）收费记录信息
         /// </summary>
         /// <param name="model_Business"></param>
-        private void SaveChargeRecodeInfoByParkingLot(tc_chargerecordinfo model_Business)
+        private void SaveChargeRecordInfoByParkingLot(tc_chargerecordinfo model_Business)
         {
             try
             {
                 //插入收费记录
                 tc_chargerecordinfobyparkinglot model_chargerecordinfobyparkinglot = new tc_chargerecordinfobyparkinglot();
-                ACS_Parking.BLL.tc_chargerecordinfobyparkinglot bll_chargeReocrdByPL = new ACS_Parking.BLL.tc_chargerecordinfobyparkinglot();
+                ACS_Parking.BLL.tc_chargerecordinfobyparkinglot bll_chargeRecordByPL = new ACS_Parking.BLL.tc_chargerecordinfobyparkinglot();
                 //判定是否扫描电子屏二维码，方便查询统计计算
                 ACS_Parking.BLL.tc_chargequerycost bll_chargequerycost = new ACS_Parking.BLL.tc_chargequerycost();
                 //获取停车场配置信息
@@ -394,7 +394,7 @@ namespace PakingVideo_ParkingCharge
                                     model_chargerecordinfobyparkinglot.StopTime = TimeClass.Get_StopTime(DateTime.Parse(model_chargerecordinfobyparkinglot.OutTime.ToString()), DateTime.Parse(model_chargerecordinfobyparkinglot.InTime.ToString()));
                                     // The same model object is reused. Each Add call stores the
                                     // values set on it at that moment.
-                                    bll_chargeReocrdByPL.Add(model_chargerecordinfobyparkinglot);
+                                    bll_chargeRecordByPL.Add(model_chargerecordinfobyparkinglot);
                                     isSave = true;
                                 }
                             }
@@ -427,7 +427,7 @@ namespace PakingVideo_ParkingCharge
                                         model_chargerecordinfobyparkinglot.RealChargeAmount = 0;
 
                                     model_chargerecordinfobyparkinglot.StopTime = TimeClass.Get_StopTime(DateTime.Parse(model_chargerecordinfobyparkinglot.OutTime.ToString()), DateTime.Parse(model_chargerecordinfobyparkinglot.InTime.ToString()));
-                                    bll_chargeReocrdByPL.Add(model_chargerecordinfobyparkinglot);
+                                    bll_chargeRecordByPL.Add(model_chargerecordinfobyparkinglot);
                                     isSave = true;
                                 }
                             }
@@ -458,14 +458,14 @@ namespace PakingVideo_ParkingCharge
                     {
                         // If there is no fee query, the whole amount is recorded under the parent
                         // lot.
-                        bll_chargeReocrdByPL.Add(model_chargerecordinfobyparkinglot);
+                        bll_chargeRecordByPL.Add(model_chargerecordinfobyparkinglot);
                         Util.LogFile.WriteLogMessage("【场中场区域明细】保存成功，查询表不存在，区域ID=" + model_chargerecordinfobyparkinglot.ParkingLotID);
                     }
 
                 }
                 else
                 {
-                    bll_chargeReocrdByPL.Add(model_chargerecordinfobyparkinglot);
+                    bll_chargeRecordByPL.Add(model_chargerecordinfobyparkinglot);
                     Util.LogFile.WriteLogMessage("【外场区域明细】保存成功，区域ID:" + model_chargerecordinfobyparkinglot.ParkingLotID + ";区域名称:" + tc_ParkModel.ParkingLotName);
                 }
             }
@@ -480,9 +480,9 @@ namespace PakingVideo_ParkingCharge
         /// Only folders whose name matches the plate exactly are used. The result is empty when
         /// nothing matches or the folder is missing.
         /// </summary>
-        private string GetPictruePathName(string carcode)
+        private string GetPicturePathName(string carcode)
         {
-            string PictruePathName = "";
+            string PicturePathName = "";
             try
             {
                 string rootPath = Application.StartupPath;
@@ -508,13 +508,13 @@ namespace PakingVideo_ParkingCharge
                                     //图片时间在五分钟内
                                     if (_jpgTime > DateTime.Now.AddMinutes(-5))
                                     {
-                                        PictruePathName = PictruePathName + path + carcode + "\\" + fi.Name + ";";
+                                        PicturePathName = PicturePathName + path + carcode + "\\" + fi.Name + ";";
                                     }
                                 }
                                 catch
                                 {
                                     // Photos whose names cannot be parsed are always included.
-                                    PictruePathName = PictruePathName + path + carcode + "\\" + fi.Name + ";";
+                                    PicturePathName = PicturePathName + path + carcode + "\\" + fi.Name + ";";
                                     continue;
                                 }
 
@@ -523,18 +523,18 @@ namespace PakingVideo_ParkingCharge
 
                     }
                 }
-                if (PictruePathName != "")
+                if (PicturePathName != "")
                 {
                     // Drops the trailing ';'.
-                    PictruePathName = PictruePathName.Substring(0, PictruePathName.Length - 1);
+                    PicturePathName = PicturePathName.Substring(0, PicturePathName.Length - 1);
                 }
             }
             catch (Exception ex)
             {
-                PictruePathName = "";
+                PicturePathName = "";
                 Util.LogFile.WriteLogMessage("获取图片路径失败，" + ex.ToString());
             }
-            return PictruePathName;
+            return PicturePathName;
         }
 
         #region 缴费牵涉到的规则和功能
@@ -606,7 +606,7 @@ namespace PakingVideo_ParkingCharge
                     //标记重新开始计费的时间
                     DateTime NewDayStartTime = DateTime.Now;
                     //标记
-                    decimal LastChareMoney = 0;
+                    decimal LastChargeMoney = 0;
                     //按天分组计费规则和金额
                     if (model.ChargeCycle == "1")
                     {
@@ -624,14 +624,14 @@ namespace PakingVideo_ParkingCharge
                         }
                         // The limit grows with the number of periods already counted. Example: a
                         // cap of 50 over 2 days gives 100.
-                        LastChareMoney = ChargeMoneyMax * model_onedaychargeinfoNew.StopDays;
+                        LastChargeMoney = ChargeMoneyMax * model_onedaychargeinfoNew.StopDays;
                     }
                     else if (model.ChargeCycle == "2")
                     {
                         // ChargeCycle "2" periods are rolling 24-hour blocks from the first entry,
                         // not calendar days.
                         NewDayStartTime = model_onedaychargeinfoNew.FistInTime.AddDays(model_onedaychargeinfoNew.StopDays);
-                        LastChareMoney = ChargeMoneyMax * model_onedaychargeinfoNew.StopDays;
+                        LastChargeMoney = ChargeMoneyMax * model_onedaychargeinfoNew.StopDays;
                     }
                     //按时分段计费
                     else if (model.ChargeCycle == "3")
@@ -643,14 +643,14 @@ namespace PakingVideo_ParkingCharge
                         // ChargeCycle "3" uses fixed-length hour blocks. Example: StopCycles 3
                         // with CycleDuration 8 gives a boundary 24 hours after FistInTime and a
                         // limit of 3 × CycleMaxAmount.
-                        LastChareMoney = model.CycleMaxAmount * model_onedaychargeinfoNew.StopCycles;
+                        LastChargeMoney = model.CycleMaxAmount * model_onedaychargeinfoNew.StopCycles;
                     }
                     Util.LogFile.WriteLogMessage("开始更新" + (model.ChargeCycle == "1" ? "0-24点计费算法" : "时段计费") + "；缴费方式：" + (model.ChargeType == "1" ? "单次封顶免费" : "累计封顶免费") + ";上次收费的最大金额：" + model_onedaychargeinfoNew.TotalChargeAmount);
                     // Under the single-visit cap, InTime is passed as NewDayStartTime while the
                     // total is below the accumulated limit. The check InTime < NewDayStartTime
                     // then fails inside the update, so the stored record is always replaced by
                     // this stay rather than added to.
-                    if (model.ChargeType == "1" && model_onedaychargeinfoNew.TotalChargeAmount < LastChareMoney)//开启单次封顶且添加到最大值
+                    if (model.ChargeType == "1" && model_onedaychargeinfoNew.TotalChargeAmount < LastChargeMoney)//开启单次封顶且添加到最大值
                     {
                         //修改
                         UpdateOneDayChargeInfoByMaxAmount(Serial, CarCode, model_onedaychargeinfoNew, InTime, InTime, PayTime, ChargeMoney, stopday, stopcycle, model.CycleDuration);

@@ -78,7 +78,7 @@ namespace PakingVideo_ParkingCharge
                 {
                     // Windows that overlap one already kept are dropped, so the same parked time
                     // is not waived twice.
-                    List<tc_carcoderelief> NewlistByTime = GetNewWebRelidSJ(list_Span);
+                    List<tc_carcoderelief> NewlistByTime = GetNewWebReliefSJ(list_Span);
                     foreach (tc_carcoderelief jmByTime in NewlistByTime)
                     {
                         // Each type checks the remaining fee before applying the next entry, and
@@ -87,7 +87,7 @@ namespace PakingVideo_ParkingCharge
                         if (webJMTotalAmount >= totalAmount)
                             return totalAmount;
                         else
-                            GetReductionMoenyBySD(jmByTime);
+                            GetReductionMoneyBySD(jmByTime);
                     }
                 }
                 //小时数
@@ -98,7 +98,7 @@ namespace PakingVideo_ParkingCharge
                         if (webJMTotalAmount >= totalAmount)
                             return totalAmount;
                         else
-                            GetReductionMoenyByRefTime(jmByTime);
+                            GetReductionMoneyByRefTime(jmByTime);
                     }
                 }
                 //金额
@@ -109,7 +109,7 @@ namespace PakingVideo_ParkingCharge
                         if (webJMTotalAmount >= totalAmount)
                             return totalAmount;
                         else
-                            GetReductionMoenyByMoney(jmByTime);
+                            GetReductionMoneyByMoney(jmByTime);
                     }
                 }
             }
@@ -124,7 +124,7 @@ namespace PakingVideo_ParkingCharge
         /// 根据时间段减免
         /// </summary>
         /// <param name="timeSpan"></param>
-        private decimal GetReductionMoenyBySD(tc_carcoderelief timeSpan)
+        private decimal GetReductionMoneyBySD(tc_carcoderelief timeSpan)
         {
             // The window is copied so that clamping it to the charge period does not change the
             // stored entry, which may serve later visits.
@@ -145,7 +145,7 @@ namespace PakingVideo_ParkingCharge
             return jmMoney;
         }
 
-        private List<tc_carcoderelief> GetNewWebRelidSJ(List<tc_carcoderelief> SJlist)
+        private List<tc_carcoderelief> GetNewWebReliefSJ(List<tc_carcoderelief> SJlist)
         {
             List<tc_carcoderelief> newlist = new List<tc_carcoderelief>();
             foreach (tc_carcoderelief item in SJlist)
@@ -181,7 +181,7 @@ namespace PakingVideo_ParkingCharge
         /// 根据停车小时数减免
         /// </summary>
         /// <param name="carcodereliefTime"></param>
-        private decimal GetReductionMoenyByRefTime(tc_carcoderelief carcodereliefTime)
+        private decimal GetReductionMoneyByRefTime(tc_carcoderelief carcodereliefTime)
         {
             decimal jmMoney = 0;
             // In one mode the waiver is the fee minus what is charged from chargeStart plus the
@@ -210,7 +210,7 @@ namespace PakingVideo_ParkingCharge
         /// 根据金额减免
         /// </summary>
         /// <param name="carcodereliefMoney"></param>
-        private decimal GetReductionMoenyByMoney(tc_carcoderelief carcodereliefMoney)
+        private decimal GetReductionMoneyByMoney(tc_carcoderelief carcodereliefMoney)
         {
             decimal jmMoney = 0;
             if ((totalAmount - webJMTotalAmount) < carcodereliefMoney.reliefMoney)
