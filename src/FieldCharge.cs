@@ -1,4 +1,3 @@
-using PakingVideo_ParkingCharge;
 using System;
 using System.Collections.Generic;
 using System.Linq;
